@@ -395,6 +395,54 @@ namespace ConfigurableMachineOutputs
             return true;
         }
 
+        /// <summary>
+        /// The ids of the recipe's products that leave by the source port routed to the physical
+        /// port.
+        /// </summary>
+        private static HashSet<ProductProto.ID> GetProductIdsForPhysicalPortInRecipe(
+            Machine machine,
+            RecipeProto recipe,
+            char physicalPort)
+        {
+            char sourcePort =
+                MachineOutputRoutingState.GetSourcePortForPhysical(machine, physicalPort);
+            var productIds = new HashSet<ProductProto.ID>();
+
+            foreach (RecipeOutput output in recipe.Outputs)
+            {
+                if (output.Ports.Any(port => port.Name == sourcePort))
+                {
+                    productIds.Add(output.Product.Id);
+                }
+            }
+
+            return productIds;
+        }
+
+        /// <summary>
+        /// Appends, in recipe order, the recipe's products that leave by the source port routed to
+        /// the physical port, skipping any already seen.
+        /// </summary>
+        private static void AddProductsFromRecipe(
+            Machine machine,
+            RecipeProto recipe,
+            char physicalPort,
+            List<ProductProto> products,
+            HashSet<ProductProto.ID> seenProductIds)
+        {
+            char sourcePort =
+                MachineOutputRoutingState.GetSourcePortForPhysical(machine, physicalPort);
+
+            foreach (RecipeOutput output in recipe.Outputs)
+            {
+                if (output.Ports.Any(port => port.Name == sourcePort)
+                    && seenProductIds.Add(output.Product.Id))
+                {
+                    products.Add(output.Product);
+                }
+            }
+        }
+
         private static string GetProductNamesForPhysicalPort(
             Machine machine,
             char requestedPhysicalPort)

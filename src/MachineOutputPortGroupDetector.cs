@@ -161,6 +161,61 @@ namespace ConfigurableMachineOutputs {
             return info;
         }
 
+        /// <summary>
+        /// Ports that every recipe output leaves by are bucketed by compatibility key. A bucket of
+        /// two or more ports becomes a group unless all its ports behave identically, since
+        /// swapping those changes nothing.
+        /// </summary>
+        private static PrototypeRoutingInfo DetectRoutingInfo(MachineProto prototype) {
+            Dictionary<string, CompatibilityBucket> buckets = new Dictionary<string, CompatibilityBucket>(StringComparer.Ordinal);
+            Dictionary<char, Dictionary<string, HashSet<string>>> productsByPortByRecipe = new Dictionary<char, Dictionary<string, HashSet<string>>>();
+            HashSet<string> allRecipeIds = new HashSet<string>(StringComparer.Ordinal);
+
+            foreach (RecipeProto recipe in prototype.Recipes) {
+                string recipeId = recipe.Id.ToString();
+                allRecipeIds.Add(recipeId);
+
+                foreach (RecipeOutput output in recipe.Outputs) {
+                    foreach (IoPortTemplate port in output.Ports) {
+                        string label = MachineOutputPortGroupDetector.DetectTransportLabel(output, port);
+                        string key = MachineOutputPortGroupDetector.CreateCompatibilityKey(port, label);
+
+                        if (!buckets.TryGetValue(key, out CompatibilityBucket bucket)) {
+                            bucket = new CompatibilityBucket(label);
+                            buckets[key] = bucket;
+                        }
+
+                        bucket.Ports.Add(port.Name);
+                        MachineOutputPortGroupDetector.AddPortProduct(
+                            productsByPortByRecipe,
+                            port.Name,
+                            recipeId,
+                            output.Product.Id.ToString()
+                        );
+                    }
+                }
+            }
+
+            List<DetectedGroup> groups = new List<DetectedGroup>();
+
+            foreach (CompatibilityBucket bucket in buckets.Values) {
+                if (bucket.Ports.Count < 2) {
+                    continue;
+                }
+
+                char[] ports = bucket.Ports.ToArray();
+                Array.Sort(ports);
+
+                if (MachineOutputPortGroupDetector.AllPortsBehaveIdentically(ports, allRecipeIds, productsByPortByRecipe)) {
+                    continue;
+                }
+
+                groups.Add(new DetectedGroup(bucket.Label, ports));
+            }
+
+            return MachineOutputPortGroupDetector.CreateRoutingInfo(groups);
+        }
+
         private static PrototypeRoutingInfo CreateManualInfo(ManualGroup[] manualGroups) {
             if (manualGroups == null) {
                 return MachineOutputPortGroupDetector.s_emptyInfo;

@@ -74,6 +74,67 @@ namespace ConfigurableMachineOutputs
         }
 
         /// <summary>
+        /// Connects each output buffer to the physical ports that carry the source ports its
+        /// product leaves by under the assigned recipes. A buffer whose product no assigned recipe
+        /// outputs keeps its ports.
+        /// </summary>
+        private static void RemapOutputs(Machine machine)
+        {
+            var field = AccessTools.Field(typeof(Machine), "m_outputBuffers");
+            if (field == null)
+            {
+                throw new MissingFieldException(typeof(Machine).FullName, "m_outputBuffers");
+            }
+
+            var buffers = field.GetValue(machine);
+            if (buffers == null)
+            {
+                return;
+            }
+
+            foreach (var buffer in EnumerateCollection(buffers))
+            {
+                var product = GetBufferProduct(buffer);
+                var sourcePorts = new List<char>();
+
+                foreach (var recipe in machine.RecipesAssigned)
+                {
+                    foreach (var output in recipe.Outputs)
+                    {
+                        if (product == null || !output.Product.Id.Equals(product.Id))
+                        {
+                            continue;
+                        }
+
+                        foreach (var port in output.Ports)
+                        {
+                            if (!sourcePorts.Contains(port.Name))
+                            {
+                                sourcePorts.Add(port.Name);
+                            }
+                        }
+                    }
+                }
+
+                if (sourcePorts.Count == 0)
+                {
+                    continue;
+                }
+
+                ClearAllPorts(buffer);
+
+                foreach (var sourcePort in sourcePorts)
+                {
+                    var physicalPort = FindPort(machine, MachineOutputRoutingState.GetPhysicalPortForSource(machine, sourcePort));
+                    if (physicalPort != null)
+                    {
+                        AddPort(buffer, physicalPort);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Tries a Product property first, then a Product or m_product field; throws when none
         /// exists.
         /// </summary>
