@@ -22,8 +22,6 @@ namespace Mafi.Core.Entities
         }
 
         public int Id { get; }
-
-        public bool IsDestroyed { get; internal set; }
     }
 }
 
@@ -33,8 +31,6 @@ namespace Mafi.Core.Entities.Static
     {
         private readonly List<Entity> m_destroyedEntities = new List<Entity>();
 
-        public IReadOnlyList<Entity> DestroyedEntities => m_destroyedEntities;
-
         public void DestroyEntity(Entity entity, string reason)
         {
             destroyDeconstructionState(entity, true, reason, m_destroyedEntities);
@@ -43,7 +39,6 @@ namespace Mafi.Core.Entities.Static
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void destroyDeconstructionState(Entity entity, bool byPlayer, string reason, List<Entity> destroyedEntities)
         {
-            entity.IsDestroyed = true;
             destroyedEntities.Add(entity);
             Log.Info($"Entity {entity.Id} destroyed by the {(byPlayer ? "player" : "game")}: {reason}");
         }
