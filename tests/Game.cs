@@ -84,9 +84,20 @@ namespace ConfigurableMachineOutputs.Tests
         }
 
         /// <summary>
+        /// Places a smelter with the recipes and shows it in the inspector with the panel expanded.
+        /// </summary>
+        public Machine Open(params RecipeProto[] recipes)
+        {
+            Machine machine = Place(recipes);
+            Show(machine);
+            Expand();
+            return machine;
+        }
+
+        /// <summary>
         /// The expanded state is shared by every inspector, so it may be left over from another test.
         /// </summary>
-        public void Expand()
+        private void Expand()
         {
             if (Category.Text.StartsWith("[+]"))
             {

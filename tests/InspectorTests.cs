@@ -23,9 +23,7 @@ namespace ConfigurableMachineOutputs.Tests
             game.Show(Game.Place(Game.Prototype(new[] { a, b }, venting), venting));
             Assert.Empty(game.Visible());
 
-            Machine machine = game.Place(game.Smelting);
-            game.Show(machine);
-            game.Expand();
+            Machine machine = game.Open(game.Smelting);
             Assert.Equal(DefaultPanel, game.Visible());
 
             machine.AssignRecipes(game.Venting);
@@ -40,9 +38,7 @@ namespace ConfigurableMachineOutputs.Tests
         public void RouteButtonCyclesItsPortUnlessABufferHoldsProduct()
         {
             var game = new Game();
-            Machine machine = game.Place(game.Smelting);
-            game.Show(machine);
-            game.Expand();
+            Machine machine = game.Open(game.Smelting);
 
             game.RouteButton('A').Click();
             Assert.Equal(
@@ -66,9 +62,7 @@ namespace ConfigurableMachineOutputs.Tests
         public void ResetRestoresTheDefaultRoutingUnlessABufferHoldsProduct()
         {
             var game = new Game();
-            Machine machine = game.Place(game.Smelting);
-            game.Show(machine);
-            game.Expand();
+            Machine machine = game.Open(game.Smelting);
             game.RouteButton('C').Click();
 
             machine.OutputBuffers.First().Store(new Quantity(1));

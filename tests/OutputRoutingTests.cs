@@ -9,11 +9,9 @@ namespace ConfigurableMachineOutputs.Tests
         public void OutputBuffersFollowTheRoutingThroughLaterRebuildsUntilReset()
         {
             var game = new Game();
-            Machine machine = game.Place(game.Smelting);
+            Machine machine = game.Open(game.Smelting);
             Assert.Equal("Steam>A Water>B Iron>C Slag>D", Game.Feeds(machine));
 
-            game.Show(machine);
-            game.Expand();
             game.RouteButton('A').Click();
             Assert.Equal("Steam>B Water>A Iron>C Slag>D", Game.Feeds(machine));
 
@@ -28,11 +26,9 @@ namespace ConfigurableMachineOutputs.Tests
         public void PortIconsShowTheProductsOfTheRoutedSourcePort()
         {
             var game = new Game();
-            Machine machine = game.Place(game.Smelting);
+            Machine machine = game.Open(game.Smelting);
             Assert.Equal("A:Steam B:Water C:Iron D:Slag", game.Icons(machine));
 
-            game.Show(machine);
-            game.Expand();
             game.RouteButton('C').Click();
             Assert.Equal("A:Steam B:Water C:Slag D:Iron", game.Icons(machine));
         }

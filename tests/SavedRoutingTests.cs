@@ -18,9 +18,7 @@ namespace ConfigurableMachineOutputs.Tests
         public void RoutingIsSavedAndReadBackWhenALoadedSaveChangesTheConfig()
         {
             var game = new Game();
-            Machine machine = game.Place(game.Smelting);
-            game.Show(machine);
-            game.Expand();
+            Machine machine = game.Open(game.Smelting);
             game.RouteButton('A').Click();
             Assert.Equal(Key(machine) + "|A:B,B:A,C:C,D:D", game.Config());
 
@@ -63,11 +61,9 @@ namespace ConfigurableMachineOutputs.Tests
         public void DestroyingAMachineRemovesOnlyItsSavedRouting()
         {
             var game = new Game();
-            Machine destroyed = game.Place(game.Smelting), other = game.Place(game.Smelting);
-            game.Show(destroyed);
-            game.Expand();
+            Machine destroyed = game.Open(game.Smelting);
             game.RouteButton('A').Click();
-            game.Show(other);
+            Machine other = game.Open(game.Smelting);
             game.RouteButton('C').Click();
 
             new ConstructionManager().DestroyEntity(destroyed, "deconstructed");
@@ -78,8 +74,7 @@ namespace ConfigurableMachineOutputs.Tests
         public void PanelTextsFollowTheGamesLanguageOnTheNextFrameUpdate()
         {
             var game = new Game();
-            game.Show(game.Place(game.Smelting));
-            game.Expand();
+            game.Open(game.Smelting);
 
             PlayerPrefs.SetString("UserInterfaceLanguage", "pt-BR");
             game.Inspector.Update();
