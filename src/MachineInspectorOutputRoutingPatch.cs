@@ -49,17 +49,17 @@ namespace ConfigurableMachineOutputs
 
         private static MethodBase TargetMethod()
         {
-            Type relationCommunicationType =
+            Type machineInspectorType =
                 AccessTools.TypeByName("Mafi.Unity.Ui.Inspectors.MachineInspector");
 
-            if (relationCommunicationType == null)
+            if (machineInspectorType == null)
             {
                 throw new TypeLoadException("Could not locate MachineInspector.");
             }
 
             // Picks the first two-parameter constructor whose first parameter type is named
             // UiContext; the type is compared by simple name only.
-            ConstructorInfo constructor = relationCommunicationType
+            ConstructorInfo constructor = machineInspectorType
                 .GetConstructors(AllInstanceMembers)
                 .FirstOrDefault(candidate =>
                 {
@@ -71,7 +71,7 @@ namespace ConfigurableMachineOutputs
             if (constructor == null)
             {
                 throw new MissingMethodException(
-                    relationCommunicationType.FullName,
+                    machineInspectorType.FullName,
                     ".ctor(UiContext, StatisticsWindow.Controller)");
             }
 

@@ -587,11 +587,12 @@ namespace ConfigurableMachineOutputs
             string mappingsValue = SerializeMappings();
             string legacyValue = SerializeLegacySwaps();
 
-            // When the first write fails the snapshot is not updated, so the next load reparses
+            // When the first write fails the snapshot is marked stale, so the next load reparses
             // the stored config and replaces the unsaved in-memory state.
             if (!currentConfig.TrySetValue(MappingConfigKey, mappingsValue, out string mappingError))
             {
                 Mafi.Log.Error("ConfigurableMachineOutputs: failed to save output mappings. " + mappingError);
+                s_hasLoadedConfig = false;
                 return;
             }
 
