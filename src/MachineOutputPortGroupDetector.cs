@@ -118,7 +118,7 @@ namespace ConfigurableMachineOutputs {
         /// results are cached.
         /// </summary>
         private static PrototypeRoutingInfo GetRoutingInfo(Machine machine) {
-            if (machine == null || machine.Prototype == (Mafi.Core.Prototypes.Proto)null) {
+            if (machine == null || machine.Prototype == null) {
                 return MachineOutputPortGroupDetector.s_emptyInfo;
             }
 
