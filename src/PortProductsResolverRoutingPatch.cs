@@ -17,7 +17,7 @@ internal static class PortProductsResolverRoutingPatch
     /// Per-thread so that a resolve on one thread does not suppress the redirect for another
     /// thread.
     /// </summary>
-    [System.ThreadStaticAttribute]
+    [System.ThreadStatic]
     private static bool s_resolvingSourcePort;
 
     /// <summary>
