@@ -197,7 +197,7 @@ namespace ConfigurableMachineOutputs
         /// iterator is lazy, so a missing GetEnumerator only throws once enumeration starts. A null
         /// enumerator yields nothing.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<object> EnumerateCollection(object collection)
+        private static IEnumerable<object> EnumerateCollection(object collection)
         {
             var type = collection.GetType();
             var getEnumerator = type.GetMethod("GetEnumerator", AllInstanceMembers, null, Type.EmptyTypes, null);
